@@ -121,6 +121,115 @@ namespace Bluetooth
 		public Int32 dwSize;
 	}
 	
+	/// <summary>
+	/// The 32-bit order of the fields; on 64-bit Windows the two shorts and the pointer come
+	/// first, and the size is the same either way. Only wVersion is read.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	internal struct WSADATA
+	{
+		public UInt16 wVersion;
+		public UInt16 wHighVersion;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 257)]
+		public Byte[] szDescription;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 129)]
+		public Byte[] szSystemStatus;
+		public UInt16 iMaxSockets;
+		public UInt16 iMaxUdpDg;
+		public IntPtr lpVendorInfo;
+	}
+
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+	internal struct BLUETOOTH_RADIO_INFO
+	{
+		public UInt32 dwSize;
+		public Int64 address;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 248)]
+		public string szName;
+		public UInt32 ulClassofDevice;
+		public UInt16 lmpSubversion;
+		public UInt16 manufacturer;
+	}
+
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+	internal struct BLUETOOTH_DEVICE_INFO
+	{
+		public UInt32 dwSize;
+		public Int64 Address;
+		public UInt32 ulClassofDevice;
+		public bool fConnected;
+		public bool fRemembered;
+		public bool fAuthenticated;
+		public SYSTEMTIME stLastSeen;
+		public SYSTEMTIME stLastUsed;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 248)]
+		public string szName;
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	internal struct SYSTEMTIME
+	{
+		public UInt16 wYear;
+		public UInt16 wMonth;
+		public UInt16 wDayOfWeek;
+		public UInt16 wDay;
+		public UInt16 wHour;
+		public UInt16 wMinute;
+		public UInt16 wSecond;
+		public UInt16 wMilliseconds;
+
+		/// <summary>
+		/// A time that was never set is all zero and gives DateTime's default.
+		/// </summary>
+		public DateTime ToDateTime(DateTimeKind kind)
+		{
+			if (this.wYear == 0)
+			{
+				return default(DateTime);
+			}
+			return new DateTime(this.wYear, this.wMonth, this.wDay, this.wHour, this.wMinute, this.wSecond, this.wMilliseconds, kind);
+		}
+	}
+
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+	internal struct WSAQUERYSET
+	{
+		public UInt32 dwSize;
+		public string lpszServiceInstanceName;
+		public IntPtr lpServiceClassId;
+		public IntPtr lpVersion;
+		public string lpszComment;
+		public UInt32 dwNameSpace;
+		public IntPtr lpNSProviderId;
+		public string lpszContext;
+		public UInt32 dwNumberOfProtocols;
+		public IntPtr lpafpProtocols;
+		public string lpszQueryString;
+		public UInt32 dwNumberOfCsAddrs;
+		public IntPtr lpcsaBuffer;
+		public UInt32 dwOutputFlags;
+		public IntPtr lpBlob;
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	internal struct SOCKET_ADDRESS
+	{
+		public IntPtr lpSockaddr;
+		public Int32 iSockaddrLength;
+	}
+
+	/// <summary>
+	/// Packed to the 30 bytes that BluetoothEndPoint.Serialize writes.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
+	internal struct SOCKADDR_BTH
+	{
+		public UInt16 addressFamily;
+		public Int64 btAddr;
+		public Guid serviceClassId;
+		public UInt32 port;
+	}
+	
     [StructLayout(LayoutKind.Sequential)]
     internal struct BTHNS_INQUIRYBLOB
     {
