@@ -1,0 +1,7 @@
+namespace ObnoTec.Communication
+{
+    public enum DeviceKind
+    {
+        Bluetooth
+    }
+}
