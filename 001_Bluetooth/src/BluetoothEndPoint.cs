@@ -76,9 +76,9 @@ namespace Bluetooth
         /// <returns>A string that represents the current object.</returns>
         public override string ToString()
         {
-            // Only -1 selects the service form, so a port of 0 prints as "address:0". Example:
-            // port 5 gives "address:5"; with -1 the GUID follows as 32 hex digits without dashes.
-            if (this.Port != -1)
+            // Example: port 5 gives "address:5"; without a port (-1 or 0) the GUID follows as 32
+            // hex digits without dashes.
+            if (this.HasPort)
             {
                 return this.Address.ToString() + ":" + this.Port.ToString();
             }

@@ -74,17 +74,17 @@ namespace Bluetooth
         Toy = 0x800, //1000b
         ToyRobot = 0x804, //1000b
         ToyVehicle = 0x808, //1000b
-        ToyFigure = 0x80A, //1000b
-        ToyController = 0x80C, //1000b
-        ToyGame = 0x810, //1000b
+        ToyFigure = 0x80C, //1000b
+        ToyController = 0x810, //1000b
+        ToyGame = 0x814, //1000b
         Medical = 0x900, //1001b
         MedicalBloodPressureMonitor = 0x904, //1001b
         MedicalThermometer = 0x908, //1001b
-        MedicalWeighingScale = 0x90A, //1001b
-        MedicalGlucoseMeter = 0x90C, //1001b
-        MedicalPulseOximeter = 0x910, //1001b
-        MedicalHeartPulseRateMonitor = 0x914, //1001b
-        MedicalDataDisplay = 0x918, //1001b
+        MedicalWeighingScale = 0x90C, //1001b
+        MedicalGlucoseMeter = 0x910, //1001b
+        MedicalPulseOximeter = 0x914, //1001b
+        MedicalHeartPulseRateMonitor = 0x918, //1001b
+        MedicalDataDisplay = 0x91C, //1001b
         /// <summary>
         /// All five major-class bits set.
         /// </summary>
