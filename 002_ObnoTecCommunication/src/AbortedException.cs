@@ -4,8 +4,8 @@ namespace ObnoTec.Communication
     using System.Net.Sockets;
 
     /// <summary>
-    /// Derives from SocketException so the SocketException handler in Helper.Connect marks an abort
-    /// as "UnknownError" and rethrows it.
+    /// Derives from SocketException; Helper.Connect rethrows an abort before its SocketException
+    /// handler, so the reset Reason stays.
     /// </summary>
     [Serializable]
     public class AbortedException : SocketException

@@ -53,7 +53,7 @@ namespace ObnoTec.Communication
             {
                 // Only units whose class of device is Medical are returned. Any failure, including
                 // a PC without Bluetooth, gives an empty array instead of an exception.
-                return BluetoothClient.DiscoverDevicesInRange()
+                return BluetoothClient.DiscoverDevicesInRange(InquiryLength)
                                            .Where(d => d.ClassOfDevice.Device == Bluetooth.DeviceClass.Medical)
                                            .Select(d => new BluetoothDevice(d.DeviceName, d.DeviceAddress.ToInt64()))
                                            .ToArray();

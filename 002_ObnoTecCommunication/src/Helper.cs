@@ -126,6 +126,10 @@ namespace ObnoTec.Communication
 
                 return reader;
             }
+            catch (AbortedException)
+            {
+                throw;
+            }
             catch (SocketException exception)
             {
                 if (exception.SocketErrorCode == SocketError.InvalidArgument)
@@ -165,7 +169,7 @@ namespace ObnoTec.Communication
 
         public static DateTime UnixTimeStampToDateTime( double unixTimeStamp )
         {
-            DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Local);
+            DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc);
             dateTime = dateTime.AddSeconds( unixTimeStamp ).ToLocalTime();
             
             return dateTime;
