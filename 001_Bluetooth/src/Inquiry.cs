@@ -43,6 +43,12 @@ namespace Bluetooth
 			}
 			IntPtr hLookup;
 			int result = Native.WSALookupServiceBegin(ref querySet, flags, out hLookup);
+			// The query set is read only during the call, so the blob is unpinned here.
+			if (queryBlobHandle.IsAllocated)
+			{
+				queryBlobHandle.Free();
+				blobHandle.Free();
+			}
 			List<BluetoothDeviceInfo> devices = new List<BluetoothDeviceInfo>();
 			if (result != SOCKET_ERROR)
 			{
@@ -76,11 +82,13 @@ namespace Bluetooth
 							string name = querySet.lpszServiceInstanceName ?? deviceInfo.szName;
 							devices.Add(new BluetoothDeviceInfo(address, name, deviceInfo));
 						}
+						Marshal.FreeHGlobal(ptrAddress);
 					}
 					else if (Native.WSAGetLastError() == WSAEFAULT)
 					{
 						// WSAEFAULT means the buffer was too small and size now holds the needed
 						// length. The same entry is retried with a larger buffer.
+						Marshal.FreeHGlobal(queryPtr);
 						queryPtr = Marshal.AllocHGlobal((int)size);
 					}
 					else
@@ -94,9 +102,11 @@ namespace Bluetooth
 			{
 				// Only WSASERVICE_NOT_FOUND is treated as finding no devices; any other start-up
 				// failure throws.
+				Marshal.FreeHGlobal(queryPtr);
 				throw new BluetoothException("Unable to initiate client device inquiry");
 			}
 			Native.WSALookupServiceEnd(hLookup);
+			Marshal.FreeHGlobal(queryPtr);
 			return devices.ToArray();
 		}
 		
