@@ -129,6 +129,8 @@ namespace Bluetooth
                     int err = Native.BluetoothGetRadioInfo(handle, ref info);
                     if (err != 0)
                     {
+                        // This handle and the ones not yet reached are closed before the throw.
+                        hRadios.GetRange(i, hRadios.Count - i).ForEach(h => Native.CloseHandle(h));
                         throw new Win32Exception(err, "Error retrieving Radio information.");
                     }
                     radio.ClassOfDevice = new ClassOfDevice(info.ulClassofDevice);
