@@ -171,11 +171,12 @@ namespace ObnoTec.Communication
         {
             lock (deviceLocker)
             {
+                // Stopped first, so a failing callback or pipe call does not make it fire again.
+                timer.Stop();
                 if (devicesChange != null)
                     devicesChange(devices.Values);
 
                 UpdateDevices();
-                timer.Stop();
             }
         }
 
