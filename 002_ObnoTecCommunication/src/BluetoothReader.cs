@@ -190,27 +190,31 @@ namespace ObnoTec.Communication
         }
 
         /// <summary>
-        /// Nulls the stream under both locks, so a later ReadBytes throws InvalidOperationException
-        /// instead of using a disposed stream; errors on close are ignored.
+        /// Closes the stream under the write lock alone, which ends a read blocked in another
+        /// thread, then nulls it under both locks, so a later ReadBytes throws
+        /// InvalidOperationException instead of using a disposed stream; errors on close are
+        /// ignored.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            lock (this.readLocker)
-                lock (this.writeLocker)
-                    try
-                    {
-                        this.stream.Dispose();
-                        this.client.Dispose();
-                    }
-                    catch
-                    {
-                        // ignored
-                    }
-                    finally
+            lock (this.writeLocker)
+                try
+                {
+                    this.stream.Dispose();
+                    this.client.Dispose();
+                }
+                catch
+                {
+                    // ignored
+                }
+                finally
+                {
+                    lock (this.readLocker)
                     {
                         this.stream = null;
                         this.client = null;
                     }
+                }
         }
     }
 }
