@@ -123,7 +123,7 @@ namespace Bluetooth
             {
                 if (stream != null)
                 {
-                    ((IDisposable)stream).Dispose();
+                    stream.Dispose();
                     stream = null;
                 }
 				// The socket is still closed here to cover the case where GetStream was never

@@ -152,8 +152,7 @@ namespace Bluetooth
         {
             // 30 bytes: 2 for the family, 6 for the address, 2 unused, 16 for the GUID and 4 for
             // the port.
-            int size = 30;
-            SocketAddress sa = new SocketAddress(this.AddressFamily, size);
+            SocketAddress sa = new SocketAddress(this.AddressFamily, 30);
             sa[0] = (byte)this.AddressFamily;
             // A null address or an empty service leaves its bytes unwritten.
             if (this.Address != null)

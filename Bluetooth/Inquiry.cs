@@ -16,7 +16,7 @@ namespace Bluetooth
 		{
 			// CONTAINERS lists devices rather than services, and FLUSHCACHE asks for a new inquiry
 			// instead of cached results. The RETURN flags request name and address.
-			uint flags = (uint)Lookup.CONTAINERS | (uint)Lookup.FLUSHCACHE | (uint)Lookup.RETURN_NAME | (uint)Lookup.RETURN_ADDR;
+			uint flags = (uint)(Lookup.CONTAINERS | Lookup.FLUSHCACHE | Lookup.RETURN_NAME | Lookup.RETURN_ADDR);
 			uint size = SizeOf<WSAQUERYSET>();
 			IntPtr queryPtr = Marshal.AllocHGlobal((int)size);
 			WSAQUERYSET querySet = new WSAQUERYSET();
@@ -76,7 +76,7 @@ namespace Bluetooth
 							deviceInfo.stLastSeen = new SYSTEMTIME();
 							deviceInfo.stLastUsed = new SYSTEMTIME();
 							deviceInfo.szName = "";
-							Native.BluetoothGetDeviceInfo(new IntPtr(), ref deviceInfo);
+							Native.BluetoothGetDeviceInfo(IntPtr.Zero, ref deviceInfo);
 							// Prefers the name from the lookup, falling back to the one from
 							// BluetoothGetDeviceInfo.
 							string name = querySet.lpszServiceInstanceName ?? deviceInfo.szName;
